@@ -46,8 +46,6 @@ namespace System.Management
 
         public void Start()
         {
-            if (running)
-                return;
             HashSet<int> known = ProcessIds();
             running = true;
             poller = new Thread(() =>
