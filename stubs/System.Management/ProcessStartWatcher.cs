@@ -53,11 +53,13 @@ namespace System.Management
                 while (running)
                 {
                     Thread.Sleep(200);
-                    foreach (int id in ProcessIds())
+                    HashSet<int> now = ProcessIds();
+                    foreach (int id in now)
                     {
-                        if (running && known.Add(id))
+                        if (running && !known.Contains(id))
                             Raise(id);
                     }
+                    known = now;
                 }
             }) { IsBackground = true };
             poller.Start();
