@@ -56,6 +56,36 @@ namespace tests
         }
 
         [Fact]
+        public void ProcessesThatExitDuringTheScanShowNoDialog()
+        {
+            string caption = null;
+            bool ended = false;
+            new Thread(() =>
+            {
+                if (!WaitFor(() => ended || Application.OpenForms.Count > 0, 30000) || ended) return;
+                Form dialog = Application.OpenForms[0];
+                caption = dialog.Text;
+                dialog.BeginInvoke(new Action(dialog.Close));
+            }) { IsBackground = true }.Start();
+            // Short processes start and exit all through the scans: one that has exited since the
+            // list was read is skipped, and no error dialog opens.
+            Process churn = Process.Start("sh", "-c \"for i in $(seq 20000); do /bin/true; done\"");
+            try
+            {
+                Utility.setBannedProcesses("banned");
+                for (int i = 0; i < 5 && caption == null; i++)
+                    Utility.startProcessListener(p => { });
+                Utility.stopProcessListener();
+            }
+            finally
+            {
+                ended = true;
+                if (!churn.HasExited) churn.Kill();
+            }
+            Assert.Null(caption);
+        }
+
+        [Fact]
         public void ReportsCurrentIPv4AddressButNotTheExcludedOne()
         {
             string first = null, second = null;

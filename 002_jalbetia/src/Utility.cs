@@ -181,11 +181,12 @@ namespace jalbetia
         {
             try
             {
-                // The previous watcher is stopped before it is replaced, so two WMI watchers do
-                // not both raise events.
+                // The previous watcher is stopped and disposed before it is replaced, so two WMI
+                // watchers do not both raise events.
                 if ((processInstance != null) && (processWatcher != null))
                 {
                     processWatcher.Stop();
+                    processWatcher.Dispose();
 
                 }
             }
@@ -231,7 +232,16 @@ namespace jalbetia
                 {
                     break;
                 }
-                String ProcessData = p.ProcessName;
+                String ProcessData;
+                try
+                {
+                    ProcessData = p.ProcessName;
+                }
+                catch (InvalidOperationException)
+                {
+                    // The process has exited since the list was read.
+                    continue;
+                }
                 String ClassData = generateClassName(p.MainWindowHandle);
                 // This is a substring test on lowercased names, so the banned list must be
                 // lowercase, and any name contained in it matches. Empty names are skipped because
@@ -277,19 +287,29 @@ namespace jalbetia
         {
             if (processInstance != null)
             {
-                // The WMI ProcessID arrives as UInt32. GetProcessById throws ArgumentException if
-                // the process has already exited.
-                Process p = Process.GetProcessById(Convert.ToInt32((UInt32)e.NewEvent.Properties["ProcessID"].Value));
-                String ProcessData = p.ProcessName;
-                String ClassData = generateClassName(p.MainWindowHandle);
-
-                // Uses the same matching rule as getProcess.
-                if ((!ProcessData.Equals("") && bannedProcess.Contains(ProcessData.ToLowerInvariant()))
-                    ||
-                       (!ClassData.Equals("") && bannedProcess.Contains(ClassData.ToLowerInvariant())))
+                try
                 {
-                    processInstance(generateProfile(p));
+                    // The WMI ProcessID arrives as UInt32. A process that has already exited is not
+                    // reported: GetProcessById throws ArgumentException for it, and reading its name
+                    // InvalidOperationException.
+                    Process p = Process.GetProcessById(Convert.ToInt32((UInt32)e.NewEvent.Properties["ProcessID"].Value));
+                    String ProcessData = p.ProcessName;
+                    String ClassData = generateClassName(p.MainWindowHandle);
 
+                    // Uses the same matching rule as getProcess.
+                    if ((!ProcessData.Equals("") && bannedProcess.Contains(ProcessData.ToLowerInvariant()))
+                        ||
+                           (!ClassData.Equals("") && bannedProcess.Contains(ClassData.ToLowerInvariant())))
+                    {
+                        processInstance(generateProfile(p));
+
+                    }
+                }
+                catch (ArgumentException)
+                {
+                }
+                catch (InvalidOperationException)
+                {
                 }
 
             }
