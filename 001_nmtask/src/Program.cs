@@ -7,14 +7,14 @@ namespace nmtask
     {
         public static bool mainProcessExists()
         {
-            return Process .GetProcessesByName("NetMod").Length > 0;
+            return Process.GetProcessesByName("NetMod").Length > 0;
         }
 
         public static void startMainProcess()
         {
             // BaseDirectory ends with a separator, so plain concatenation yields a path to
             // NetMod.exe in the helper's own folder.
-            Process .Start(AppDomain.CurrentDomain.BaseDirectory + "NetMod.exe");
+            Process.Start(AppDomain.CurrentDomain.BaseDirectory + "NetMod.exe");
         }
 
         static void Main(string[] args)
