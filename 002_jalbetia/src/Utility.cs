@@ -72,9 +72,9 @@ namespace jalbetia
             }
         }
 
-        public static void startIPAddrChangeListener(networkIPEvent instance, String exlucudedIP)
+        public static void startIPAddrChangeListener(networkIPEvent instance, String excludedIP)
         {
-            IPExcluded = exlucudedIP;
+            IPExcluded = excludedIP;
             ipInstance = instance;
             NetworkChange.NetworkAddressChanged += new NetworkAddressChangedEventHandler(NetworkChange_IPAddrChanged);
             // Reports once right away, so the caller gets the current address without waiting for
